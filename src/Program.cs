@@ -48,9 +48,8 @@ namespace Update
                 {
                     string name = Path.GetFileName(sourcePath);
                     string destFolderNew = Path.Combine(destFolder, name);
-                    // Recursive call; a -1 from a subfolder is ignored here, though the failure
-                    // has already been printed.
-                    Copy(sourcePath, destFolderNew);
+                    if (Copy(sourcePath, destFolderNew) != 1)
+                        return -1;
                 }
 
                 return 1;
