@@ -108,16 +108,28 @@ namespace Update
             Process[] processes = Process.GetProcesses();
             foreach (Process p in processes)
             {
-                // Names are compared in lower case, so any casing of these three process names
-                // matches. Killing only ends processes and does not stop the service through the
-                // service manager.
-                if (p.ProcessName.ToLower() == "fastosapirmservice" || p.ProcessName.ToLower() == "fastosapiservice" || p.ProcessName.ToLower() == "fastosapi") //要结束的进程名称
+                // A process that exits on its own before it is read or killed is passed over; one
+                // that may not be killed is reported, and the update goes on.
+                try
                 {
-                    Console.WriteLine("正在停止" + p.ProcessName);
-                    p.Kill();
-                    // Each kill is followed by a one-second pause, so file handles can be released
-                    // before the copy.
-                    Thread.Sleep(1000);
+                    // Names are compared in lower case, so any casing of these three process names
+                    // matches. Killing only ends processes and does not stop the service through the
+                    // service manager.
+                    if (p.ProcessName.ToLower() == "fastosapirmservice" || p.ProcessName.ToLower() == "fastosapiservice" || p.ProcessName.ToLower() == "fastosapi") //要结束的进程名称
+                    {
+                        Console.WriteLine("正在停止" + p.ProcessName);
+                        p.Kill();
+                        // Each kill is followed by a one-second pause, so file handles can be released
+                        // before the copy.
+                        Thread.Sleep(1000);
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("停止服务出现错误；" + e.Message);
                 }
             }
             Console.WriteLine("服务停止完成...");
